@@ -196,6 +196,14 @@ namespace Genesyslab.Desktop.Modules.PeltezaCallControl
         private void WebsocketOpened(object sender, EventArgs e)
         {
             log.Debug("FenlanixGenesysPlugin: Websocket is opened and connection is established.");
+
+            WSMsgData openedMsgData = new WSMsgData();
+            openedMsgData._enMessageEvent = WSMsgEvent.SocketConnected;
+            openedMsgData._enMessageType = WSMsgType.Notification;
+            foreach (ISDKEventHandler sdkEventListener in this._lstObservers)
+            {
+                sdkEventListener.MessageReceived(openedMsgData);
+            }
         }
 
         private void WebsocketError(object sender, SuperSocket.ClientEngine.ErrorEventArgs e)
@@ -250,14 +258,14 @@ namespace Genesyslab.Desktop.Modules.PeltezaCallControl
         }
 
         /// <summary>
-        /// Disposes without sending TerminateConnection. Callers wanting the connector to see an
-        /// orderly end send that event first.
+        /// Closes without sending TerminateConnection. Callers wanting the connector to see an
+        /// orderly end send that event first: Close sends it before the close handshake.
         /// </summary>
         public void Disconnect()
         {
             if (null != this._webSocketClient)
             {
-                this._webSocketClient.Dispose();
+                this._webSocketClient.Close();
                 this._webSocketClient = null;
             }
 

@@ -15,7 +15,6 @@ using Microsoft.Practices.Composite.Events;
 using Microsoft.Practices.Composite.Wpf.Events;
 
 using Genesyslab.Platform.Commons.Logging;
-using Genesyslab.Platform.Commons.Collections;
 
 namespace Genesyslab.Desktop.Modules.PeltezaCallControl
 {

@@ -26,9 +26,13 @@ namespace Genesyslab.Desktop.Modules.PeltezaCallControl
 
         public bool CanUse()
         {
-            // Returns true unconditionally, so the login and logout paths always run whatever the
-            // canUse privilege says.
-            return true;
+            // The Task indexer reports whether the agent holds the canUse task privilege.
+            if (Task[Privilege_CanUse_Str])
+            {
+                return true;
+            }
+
+            return false;
         }
 
         public bool IsUsingGenesysSIPEndpoint()
