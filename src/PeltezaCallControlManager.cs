@@ -26,6 +26,7 @@ namespace Genesyslab.Desktop.Modules.PeltezaCallControl
     public class PeltezaCallControlManager : ISDKEventHandler
     {
         private const int WaitForConnectionMilliseconds = 2000;
+        private const int WaitBeforeDisconnectMilliseconds = 500;
 
         public static PeltezaCallControlManager Default { get; private set; }
 
@@ -110,6 +111,8 @@ namespace Genesyslab.Desktop.Modules.PeltezaCallControl
             stopped = true;
             Send(WSMsgEvent.SPLoggedOut);
             Send(WSMsgEvent.TerminateConnection);
+            // A connector drops what it has not handled yet once the socket closes: give it that time.
+            Thread.Sleep(WaitBeforeDisconnectMilliseconds);
             client.Disconnect();
         }
 

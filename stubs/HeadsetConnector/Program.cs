@@ -23,6 +23,8 @@ namespace HeadsetConnector
         public ConnectorServer()
         {
             server.AddWebSocketService<Session>("/", session => session.Owner = this);
+            // Lets a new start take the port while the last one's connections still wait out their close.
+            server.ReuseAddress = true;
         }
 
         public void Start() => server.Start();
