@@ -148,6 +148,29 @@ namespace PeltezaCallControl.Tests
         }
 
         [Fact]
+        public void ReconnectingEndsAfterTheLastAttempt()
+        {
+            // With no connector installed every attempt fails: they are over after three waits.
+            Registry.LocalMachine.DeleteSubKeyTree(Constants.HEADSETUP_PRO_REG_PATH, false);
+            eventAggregator.GetEvent<LoginPreEvent>().Publish(null);
+            Thread.Sleep(8000);
+            connector.Start();
+            Assert.Equal("", Next(3));
+        }
+
+        [Fact]
+        public void ReconnectingEndsAtLogout()
+        {
+            Registry.LocalMachine.DeleteSubKeyTree(Constants.HEADSETUP_PRO_REG_PATH, false);
+            eventAggregator.GetEvent<LoginPreEvent>().Publish(null);
+            // The first attempt has failed and its retry waits.
+            Thread.Sleep(1000);
+            eventAggregator.GetEvent<LogoutPreEvent>().Publish(null);
+            connector.Start();
+            Assert.Equal("", Next(3));
+        }
+
+        [Fact]
         public void CallStatesReachTheConnectorWithTheCallsID()
         {
             LogIn();
