@@ -132,7 +132,11 @@ namespace Genesyslab.Desktop.Modules.PeltezaCallControl
         /// </summary>
         private void ConnectAgain()
         {
-            if (stopped || connectionAttempts >= Constants.WAIT_FOR_CONNECTION_LOOP_COUNT)
+            if (stopped)
+            {
+                return;
+            }
+            if (connectionAttempts >= Constants.WAIT_FOR_CONNECTION_LOOP_COUNT)
             {
                 log.Error("FenlanixGenesysPlugin: No connection to the headset connector");
                 return;
