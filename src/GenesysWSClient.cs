@@ -119,7 +119,7 @@ namespace Genesyslab.Desktop.Modules.PeltezaCallControl
         {
             _strUri = strUri_;
             _webSocketClient = null;
-            this._lstObservers = new ArrayList();
+            this._lstObservers = ArrayList.Synchronized(new ArrayList());
             this.log = log;
         }
 
@@ -179,7 +179,7 @@ namespace Genesyslab.Desktop.Modules.PeltezaCallControl
                 msgRcvd._enMessageEvent = WSMsgEvent.ListenerClosed;
                 msgRcvd._enMessageType = WSMsgType.Notification;
 
-                foreach( ISDKEventHandler listener in this._lstObservers )
+                foreach( ISDKEventHandler listener in this._lstObservers.ToArray() )
                 {
                     listener.MessageReceived(msgRcvd);
                 }
@@ -200,7 +200,7 @@ namespace Genesyslab.Desktop.Modules.PeltezaCallControl
             WSMsgData openedMsgData = new WSMsgData();
             openedMsgData._enMessageEvent = WSMsgEvent.SocketConnected;
             openedMsgData._enMessageType = WSMsgType.Notification;
-            foreach (ISDKEventHandler sdkEventListener in this._lstObservers)
+            foreach (ISDKEventHandler sdkEventListener in this._lstObservers.ToArray())
             {
                 sdkEventListener.MessageReceived(openedMsgData);
             }
@@ -214,9 +214,10 @@ namespace Genesyslab.Desktop.Modules.PeltezaCallControl
         private void WebsocketClosed(object sender, EventArgs e)
         {
             log.Debug("FenlanixGenesysPlugin: Websocket closed");
+            // A socket that Disconnect has let go closes late, maybe after a new Connect: its
+            // observers were cleared already, and the new socket and observers are not its own.
+            if (sender == this._webSocketClient)
             {
-                // Disconnect may already have cleared the socket before Closed fires, hence the
-                // null check.
                 if (null != this._webSocketClient)
                 {
                     this._webSocketClient.Dispose();
@@ -226,7 +227,7 @@ namespace Genesyslab.Desktop.Modules.PeltezaCallControl
                 WSMsgData listenerMsgData = new WSMsgData();
                 listenerMsgData._enMessageEvent = WSMsgEvent.ListenerClosed;
                 listenerMsgData._enMessageType = WSMsgType.Notification;
-                foreach (ISDKEventHandler sdkEventListener in this._lstObservers)
+                foreach (ISDKEventHandler sdkEventListener in this._lstObservers.ToArray())
                 {
                     sdkEventListener.MessageReceived(listenerMsgData);
                 }
@@ -244,7 +245,7 @@ namespace Genesyslab.Desktop.Modules.PeltezaCallControl
             // JObject.Parse throws on text that is not a JSON object, and that exception
             // propagates out of this WebSocket4Net event handler.
             var jsonReceived = JObject.Parse(e.Message);
-            foreach (ISDKEventHandler sdkEventListener in this._lstObservers)
+            foreach (ISDKEventHandler sdkEventListener in this._lstObservers.ToArray())
             {
                 // LoadFromJSON runs once per observer, so each observer receives its own copy of
                 // the struct.
@@ -282,14 +283,14 @@ namespace Genesyslab.Desktop.Modules.PeltezaCallControl
 
             if (jsonReceived_["Event"] != null)
             {
-                // Enum.Parse is case-sensitive and throws on an unknown name. A numeric string is
-                // accepted even when it matches no member.
-                msgData._enMessageEvent = (WSMsgEvent)Enum.Parse(typeof(WSMsgEvent), (String)jsonReceived_["Event"]);
+                // Names are case-sensitive, and an unknown name leaves eMsgEventNone. A numeric
+                // string is accepted even when it matches no member.
+                Enum.TryParse((String)jsonReceived_["Event"], out msgData._enMessageEvent);
             }
 
             if (null != jsonReceived_["EventType"])
             {
-                msgData._enMessageType = (WSMsgType)Enum.Parse(typeof(WSMsgType), (String)jsonReceived_["EventType"]);
+                Enum.TryParse((String)jsonReceived_["EventType"], out msgData._enMessageType);
             }
 
             if (null != jsonReceived_["ReturnCode"])
