@@ -13,10 +13,7 @@ namespace Genesyslab.Desktop.Modules.PeltezaCallControl
         public const string HEADSETUP_PRO = "HeadSetupPro";
         public const string PELLABEX_CONNECT = "PELLABEXConnect";
         public const string EXTENSION = ".exe";
-        /// <summary>
-        /// Holds a single backslash despite its name, since "\\" is one escaped character.
-        /// </summary>
-        public const string DOUBLE_SLASH = "\\";
+        public const string BACKSLASH = "\\";
         public const string ALDEZA_SDK_REG_PATH = @"SOFTWARE\Fenlanix Communications\Fenlanix SDK\Configs";
         public const string HEADSETUP_PRO_REG_PATH = @"SOFTWARE\Fenlanix Communications\HeadSetup Pro\Configs";
         public const string EPOSCONNECT_REG_PATH = @"SOFTWARE\PELLABEX\PELLABEX Connect\Configs";

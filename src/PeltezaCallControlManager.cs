@@ -170,7 +170,7 @@ namespace Genesyslab.Desktop.Modules.PeltezaCallControl
                         continue;
                     }
                     serverApplicationType = ServerApplicationType.eApplicationSDK + i;
-                    string path = destinationDir + Constants.DOUBLE_SLASH + names[i] + Constants.EXTENSION;
+                    string path = destinationDir + Constants.BACKSLASH + names[i] + Constants.EXTENSION;
                     log.Info("FenlanixGenesysPlugin: Starting " + path);
                     try
                     {
