@@ -135,9 +135,6 @@ namespace Genesyslab.Desktop.Modules.PeltezaCallControl
                 {
                     if (this._webSocketClient.State == WebSocketState.Open)
                     {
-                        System.Text.Encoding enc = System.Text.Encoding.Default;
-                        var data = enc.GetBytes(strDataToSend);
-
                         this._webSocketClient.Send(strDataToSend);
                     }
                 }
