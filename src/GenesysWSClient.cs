@@ -8,7 +8,7 @@ using Newtonsoft.Json.Linq;
 namespace Genesyslab.Desktop.Modules.PeltezaCallControl
 {
     /// <summary>
-    /// Members travel on the wire as their names, via ToString when sending and Enum.Parse when
+    /// Members travel on the wire as their names, via ToString when sending and Enum.TryParse when
     /// receiving. Renaming a member changes the protocol text.
     /// </summary>
     public enum WSMsgType

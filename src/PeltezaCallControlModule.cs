@@ -53,7 +53,7 @@ namespace Genesyslab.Desktop.Modules.PeltezaCallControl
             this.eventAggregator = eventAggregator;
             this.agent = agent;
             // The child logger gives this module's entries their own category. The IsDebugEnabled
-            // checks below still read the parent logger passed in.
+            // check below still reads the parent logger passed in.
             this.log = log.CreateChildLogger("PeltezaCallControlModule");
             if (log.IsDebugEnabled)
             {
